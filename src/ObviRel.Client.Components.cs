@@ -265,8 +265,8 @@ namespace RemoteHelp
 
         public static void Background(Func<Task> action)
         {
-            // The empty continuation observes a fault, so the exception is not left unobserved.
-            Task.Run(action).ContinueWith(delegate(Task t) { }, TaskContinuationOptions.OnlyOnFaulted);
+            // The continuation reads the fault's exception, which marks it observed.
+            Task.Run(action).ContinueWith(delegate(Task t) { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public static async Task<T> Timeout<T>(Task<T> task, int milliseconds)

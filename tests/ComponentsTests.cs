@@ -222,6 +222,42 @@ namespace RemoteHelp.Tests
             Rules.Background(() => { ran.SetResult(true); return Task.CompletedTask; });
             Assert.True(await Rules.Timeout(ran.Task, 5000));
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void StartFailingAction(ManualResetEventSlim started)
+        {
+            Rules.Background(() => { started.Set(); throw new InvalidOperationException("background boom"); });
+        }
+
+        [Fact]
+        public void FailingActionLeavesNoUnobservedException()
+        {
+            bool unobserved = false;
+            EventHandler<UnobservedTaskExceptionEventArgs> handler = (sender, e) =>
+            {
+                if (e.Exception.InnerExceptions.Any(x => x.Message == "background boom")) unobserved = true;
+            };
+            TaskScheduler.UnobservedTaskException += handler;
+            try
+            {
+                var started = new ManualResetEventSlim();
+                var thread = new Thread(() => StartFailingAction(started));
+                thread.Start();
+                thread.Join();
+                Assert.True(started.Wait(5000));
+                for (int i = 0; i < 5; i++)
+                {
+                    Thread.Sleep(100);
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
+                Assert.False(unobserved);
+            }
+            finally
+            {
+                TaskScheduler.UnobservedTaskException -= handler;
+            }
+        }
     }
 
     public class TimeoutTests
